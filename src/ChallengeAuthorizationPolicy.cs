@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.IdentityModel.Claims;
+using System.IdentityModel.Policy;
+using System.Linq;
+using System.Security.Principal;
+using System.ServiceModel;
+
+namespace Challenge.Server
+{
+    public class ChallengeAuthorizationPolicy : IAuthorizationPolicy
+    {
+        private Guid id = Guid.NewGuid();
+
+        public bool Evaluate(EvaluationContext evaluationContext,
+          ref object state)
+        {
+            IPrincipal principal = OperationContext.Current.IncomingMessageProperties["Principal"] as IPrincipal;
+
+            evaluationContext.Properties["Principal"] = principal;
+            evaluationContext.Properties["Identities"] = new List<IIdentity> { principal.Identity };
+
+            return false;
+        }
+
+        private IIdentity GetClientIdentity(EvaluationContext evaluationContext)
+        {
+            object obj;
+            if (!evaluationContext.Properties.TryGetValue("Identities", out obj))
+                throw new Exception("No Identity found!");
+
+            IList<IIdentity> identities = obj as IList<IIdentity>;
+            if (identities == null || identities.Count <= 0)
+                throw new Exception("No Identity found!");
+
+            return identities[0];
+        }
+
+        public ClaimSet Issuer
+        {
+            get { return ClaimSet.System; }
+        }
+
+        public string Id
+        {
+            get { return this.id.ToString(); }
+        }
+    }
+}
