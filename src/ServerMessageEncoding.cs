@@ -129,16 +129,23 @@ namespace Challenge.Server
         }
         #endregion Reading
 
-        #region Unsupported
+        #region Streamed
+        // Mono's transports call only these overloads: they go through the buffered ones.
+        private static readonly BufferManager streamBufferManager = BufferManager.CreateBufferManager(0, int.MaxValue);
+
         public override Message ReadMessage(System.IO.Stream stream, int maxSizeOfHeaders, string contentType)
         {
-            throw new NotImplementedException();
+            System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
+            stream.CopyTo(memoryStream);
+            return ReadMessage(new ArraySegment<byte>(memoryStream.ToArray()), streamBufferManager, contentType);
         }
 
         public override void WriteMessage(Message message, System.IO.Stream stream)
         {
-            throw new NotImplementedException();
+            ArraySegment<byte> buffer = WriteMessage(message, int.MaxValue, streamBufferManager, 0);
+            stream.Write(buffer.Array, buffer.Offset, buffer.Count);
+            streamBufferManager.ReturnBuffer(buffer.Array);
         }
-        #endregion Unsupported
+        #endregion Streamed
     }
 }

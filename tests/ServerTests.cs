@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Xml;
+using Xunit;
+
+namespace Challenge.Server.Tests
+{
+    /// <summary>Starts Challenge.Server.exe as its users do, under Mono, and stops it with Enter.</summary>
+    public class ServerFixture : IDisposable
+    {
+        private Process server;
+
+        public ServerFixture()
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Challenge.Server.exe"));
+            start.UseShellExecute = false;
+            start.RedirectStandardInput = true;
+            start.RedirectStandardOutput = true;
+            server = Process.Start(start);
+            Assert.Equal("Server Started", server.StandardOutput.ReadLine());
+            XmlKey = ChallengeClient.GetServerInfo().GetElementsByTagName("d4p1:XmlKey")[0].InnerText;
+        }
+
+        public string XmlKey { get; private set; }
+
+        public void Dispose()
+        {
+            server.StandardInput.WriteLine();
+            if (!server.WaitForExit(30000))
+                server.Kill();
+        }
+    }
+
+    public class ServerTests : IClassFixture<ServerFixture>
+    {
+        private ServerFixture server;
+
+        public ServerTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        private string Call(string operation, string parameters, string userName = "Jordan", int expiresInMinutes = 5)
+        {
+            Aes aes = new AesCryptoServiceProvider { KeySize = 256 };
+            XmlDocument reply = ChallengeClient.Send(ChallengeClient.CreateRequest(server.XmlKey, aes, operation, parameters, userName, DateTime.Now.AddMinutes(expiresInMinutes)), aes);
+            return reply == null ? null : reply.GetElementsByTagName(operation + "Result")[0].InnerText;
+        }
+
+        [Fact]
+        public void ServerInfoServiceHandsOutPublicKeyAndTime()
+        {
+            XmlDocument reply = ChallengeClient.GetServerInfo();
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+            rsa.FromXmlString(reply.GetElementsByTagName("d4p1:XmlKey")[0].InnerText);
+            Assert.True(rsa.PublicOnly);
+            DateTime serverTime = XmlConvert.ToDateTime(reply.GetElementsByTagName("d4p1:DateTime")[0].InnerText, XmlDateTimeSerializationMode.Local);
+            Assert.InRange(serverTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
+        }
+
+        [Fact]
+        public void MultiplyTextRepeatsText()
+        {
+            Assert.Equal("ababab", Call("MultiplyText", "<text>ab</text><no>3</no>"));
+        }
+
+        [Fact]
+        public void ExampleServiceReturnsItsServerInfo()
+        {
+            // the service's own ServerInfo: no key, no time set
+            Assert.Equal("0001-01-01T00:00:00", Call("GetServerInfo", ""));
+        }
+    }
+}
