@@ -1,7 +1,5 @@
-// Stand-in for Mono 6.8's TextMessageEncodingBindingElement (which is sealed), whose encoder's buffered
-// WriteMessage(message, maxMessageSize, bufferManager, messageOffset) returns maxMessageSize bytes:
-// the message followed by zeros. This one writes through Mono's Stream overload, which is right,
-// and returns just the message's bytes; everything else is Mono's own text encoder.
+// Stand-in for Mono 6.8's text encoding (TextMessageEncodingBindingElement, sealed), whose buffered WriteMessage
+// returns the message padded with zeros to maxMessageSize: this one writes through Mono's Stream overload.
 using System.IO;
 using System.Text;
 

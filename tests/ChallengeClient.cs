@@ -9,10 +9,7 @@ using System.Xml;
 
 namespace Challenge.Server.Tests
 {
-    /// <summary>
-    /// Talks to the started server over HTTP as a client would: plain SOAP to ServerInfoService, and to ExampleService
-    /// a SOAP 1.2 envelope encrypted with an AES-256 key (wrapped with the server's RSA key, key name "EncryptionKey"), gzipped.
-    /// </summary>
+    // A client of the started server: ExampleService requests are encrypted and gzipped as README.md says.
     public static class ChallengeClient
     {
         public const string ServerInfoAddress = "http://localhost:8731/ServerInfo";
@@ -27,7 +24,7 @@ namespace Challenge.Server.Tests
             return reply;
         }
 
-        /// <summary>An ExampleService request, encrypted and gzipped; userName null leaves out the credentials header.</summary>
+        // userName null leaves out the credentials header
         public static byte[] CreateRequest(string xmlKey, Aes aes, string operation, string parameters, string userName, DateTime expires)
         {
             string messageId = "urn:uuid:" + Guid.NewGuid();
@@ -59,7 +56,7 @@ namespace Challenge.Server.Tests
             return compressed.ToArray();
         }
 
-        /// <summary>Sends a request made by CreateRequest; the reply's envelope, decrypted with the request's key, or null when no reply came back.</summary>
+        // the reply's envelope decrypted with the request's key, or null when none came back
         public static XmlDocument Send(byte[] body, Aes aes)
         {
             MemoryStream replyBytes = new MemoryStream();

@@ -72,5 +72,21 @@ namespace Challenge.Server.Tests
             // the service's own ServerInfo: no key, no time set
             Assert.Equal("0001-01-01T00:00:00", Call("GetServerInfo", ""));
         }
+
+        [Fact]
+        public void SumIsForAdminsOnly()
+        {
+            Assert.Equal("7", Call("Sum", "<a>2</a><b>5</b>"));
+            Assert.Null(Call("Sum", "<a>2</a><b>5</b>", "Alex"));
+            Assert.Equal("abab", Call("MultiplyText", "<text>ab</text><no>2</no>", "Alex"));
+        }
+
+        [Fact]
+        public void ExpiredOrMissingCredentialsAreRefused()
+        {
+            Assert.Null(Call("MultiplyText", "<text>ab</text><no>2</no>", "Jordan", -1));
+            Assert.Null(Call("MultiplyText", "<text>ab</text><no>2</no>", null));
+            Assert.Equal("abab", Call("MultiplyText", "<text>ab</text><no>2</no>"));
+        }
     }
 }

@@ -4,9 +4,6 @@ using System.ServiceModel.Channels;
 
 namespace Challenge.Common
 {
-    /// <summary>
-    /// The caller's credentials, sent in the "Credentials" header of each request.
-    /// </summary>
     [DataContract(Namespace = Namespace)]
     public class Credentials
     {
@@ -18,7 +15,6 @@ namespace Challenge.Common
         [DataMember]
         public DateTime Expires { get; set; }
 
-        /// <exception cref="System.ServiceModel.MessageHeaderException">The message has no credentials header.</exception>
         public static Credentials FromMessageHeader(Message message)
         {
             return message.Headers.GetHeader<Credentials>("Credentials", Namespace);
