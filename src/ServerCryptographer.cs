@@ -27,11 +27,13 @@ namespace Challenge.Server
         {
             AesBannedKeys = new ConcurrentDictionary<string, DateTime>();
             timer.Elapsed += new System.Timers.ElapsedEventHandler(timer_Elapsed);
+            timer.Interval = AesBannedKeysCheckExpiresTimeSpan;
+            timer.Start();
         }
 
         private static void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            string[] keys = AesBannedKeys.Where(a => a.Value > DateTime.Now).Select(s => s.Key).ToArray();
+            string[] keys = AesBannedKeys.Where(a => a.Value < DateTime.Now).Select(s => s.Key).ToArray();
             foreach (string key in keys)
             {
                 DateTime value;

@@ -1,4 +1,5 @@
 using System;
+using System.ServiceModel;
 using System.ServiceModel.Configuration;
 using System.ServiceModel.Channels;
 using Challenge.Common;
@@ -137,7 +138,15 @@ namespace Challenge.Server
         {
             System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
             stream.CopyTo(memoryStream);
-            return ReadMessage(new ArraySegment<byte>(memoryStream.ToArray()), streamBufferManager, contentType);
+            try
+            {
+                return ReadMessage(new ArraySegment<byte>(memoryStream.ToArray()), streamBufferManager, contentType);
+            }
+            catch (Exception e)
+            {
+                // On Mono an exception here stops the endpoint: the refused message goes on as a fault for the dispatcher to answer.
+                return Message.CreateMessage(MessageVersion, MessageFault.CreateFault(FaultCode.CreateSenderFaultCode(null), e.Message), null);
+            }
         }
 
         public override void WriteMessage(Message message, System.IO.Stream stream)

@@ -87,6 +87,7 @@ namespace Challenge.Server.Tests
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address);
             request.Method = "POST";
             request.ContentType = contentType;
+            request.Timeout = 20000;
             if (soapAction != null)
                 request.Headers["SOAPAction"] = soapAction;
             using (Stream stream = request.GetRequestStream())

@@ -88,5 +88,15 @@ namespace Challenge.Server.Tests
             Assert.Null(Call("MultiplyText", "<text>ab</text><no>2</no>", null));
             Assert.Equal("abab", Call("MultiplyText", "<text>ab</text><no>2</no>"));
         }
+
+        [Fact]
+        public void ReplayedRequestIsRefused()
+        {
+            Aes aes = new AesCryptoServiceProvider { KeySize = 256 };
+            byte[] request = ChallengeClient.CreateRequest(server.XmlKey, aes, "MultiplyText", "<text>ab</text><no>2</no>", "Jordan", DateTime.Now.AddMinutes(5));
+            Assert.NotNull(ChallengeClient.Send(request, aes));
+            Assert.Null(ChallengeClient.Send(request, aes));
+            Assert.Equal("abab", Call("MultiplyText", "<text>ab</text><no>2</no>"));
+        }
     }
 }
