@@ -124,8 +124,8 @@ namespace Challenge.Server
 
             byte[] encryptedBytes = Encoding.UTF8.GetBytes(xmlDoc.OuterXml);
 
-            byte[] encryptedBuffer = bufferManager.TakeBuffer(encryptedBytes.Length);;
-            Array.Copy(encryptedBytes, 0, encryptedBuffer, 0, encryptedBytes.Length);
+            byte[] encryptedBuffer = bufferManager.TakeBuffer(encryptedBytes.Length + messageOffset);;
+            Array.Copy(encryptedBytes, 0, encryptedBuffer, messageOffset, encryptedBytes.Length);
 
             bufferManager.ReturnBuffer(buffer.Array);
 

@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
+using System.ServiceModel.Channels;
+using System.Text;
+using Challenge.Common;
 using System.Xml;
 using Xunit;
 
@@ -64,6 +67,15 @@ namespace Challenge.Server.Tests
         public void MultiplyTextRepeatsText()
         {
             Assert.Equal("ababab", Call("MultiplyText", "<text>ab</text><no>3</no>"));
+        }
+
+        [Fact]
+        public void ReplyIsWrittenAtTheMessageOffset()
+        {
+            // a reply without a Payload element is written unencrypted
+            MessageEncoder encoder = new ServerMessageEncodingBindingElement { ContentEncryption = ContentEncryptionType.Payload }.CreateMessageEncoderFactory().Encoder;
+            ArraySegment<byte> reply = encoder.WriteMessage(Message.CreateMessage(encoder.MessageVersion, "Reply"), int.MaxValue, BufferManager.CreateBufferManager(0, int.MaxValue), 4);
+            Assert.EndsWith("</s:Envelope>", Encoding.UTF8.GetString(reply.Array, reply.Offset, reply.Count));
         }
 
         [Fact]
