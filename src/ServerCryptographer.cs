@@ -54,19 +54,19 @@ namespace Challenge.Server
             EncryptedXml encryptedXml = new EncryptedXml(xmlDoc);
 
             encryptedXml.AddKeyNameMapping("EncryptionKey", RsaServiceProvider);
-            EncryptedData ek = new EncryptedData();
-            XmlElement x = (XmlElement)encryptedDataList[0];
-            ek.LoadXml(x);
-            var sk = encryptedXml.GetDecryptionKey(ek, ek.EncryptionMethod.KeyAlgorithm);
+            EncryptedData encryptedData = new EncryptedData();
+            XmlElement element = (XmlElement)encryptedDataList[0];
+            encryptedData.LoadXml(element);
+            var decryptionKey = encryptedXml.GetDecryptionKey(encryptedData, encryptedData.EncryptionMethod.KeyAlgorithm);
 
-            if (AesKeys.ContainsKey(ek.Id))
+            if (AesKeys.ContainsKey(encryptedData.Id))
             {
                 throw new SecurityException("Id reuse inside the expiration timespan!");
             }
 
-            AesKeys.TryAdd(ek.Id, sk.Key);
+            AesKeys.TryAdd(encryptedData.Id, decryptionKey.Key);
 
-            string aesKeyHash = CryptoHelper.ComputeHash(sk.Key, HashType.SHA256);
+            string aesKeyHash = CryptoHelper.ComputeHash(decryptionKey.Key, HashType.SHA256);
             if (AesBannedKeys.ContainsKey(aesKeyHash))
             {
                 throw new SecurityException("Password reuse before ban expiration!");
@@ -82,9 +82,9 @@ namespace Challenge.Server
             if (xmlDoc == null)
                 throw new ArgumentNullException("xmlDoc");
 
-            XmlNodeList encryptedDataList = xmlDoc.GetElementsByTagName(elementToEncrypt);
+            XmlNodeList elementsToEncrypt = xmlDoc.GetElementsByTagName(elementToEncrypt);
 
-            if (encryptedDataList.Count == 0)
+            if (elementsToEncrypt.Count == 0)
                 return; //There is no need to encrypt if there is no part to encrypt
 
             AesCryptoServiceProvider AesProvider = new AesCryptoServiceProvider();
@@ -100,9 +100,9 @@ namespace Challenge.Server
             AesProvider.Key = key;
 
 
-            XmlElement x = (XmlElement)encryptedDataList[0];
-            var dek = new EncryptedXml();
-            Byte[] EncryptedBytes = dek.EncryptData(x, AesProvider, false);
+            XmlElement element = (XmlElement)elementsToEncrypt[0];
+            var encryptedXml = new EncryptedXml();
+            Byte[] EncryptedBytes = encryptedXml.EncryptData(element, AesProvider, false);
 
             var ed = new EncryptedData();
             ed.Type = EncryptedXml.XmlEncElementUrl;
@@ -110,7 +110,7 @@ namespace Challenge.Server
             ed.CipherData.CipherValue = EncryptedBytes;
             ed.Id = messageId;
 
-            EncryptedXml.ReplaceElement(x, ed, false);
+            EncryptedXml.ReplaceElement(element, ed, false);
         }
 
         public static ArraySegment<byte> EncryptBuffer(ArraySegment<byte> buffer, BufferManager bufferManager, int messageOffset, string elementToEncrypt = "s:Envelope") 
