@@ -124,14 +124,12 @@ namespace Challenge.Server
 
             byte[] encryptedBytes = Encoding.UTF8.GetBytes(xmlDoc.OuterXml);
 
-            byte[] encryptedBuffer = bufferManager.TakeBuffer(encryptedBytes.Length + messageOffset);;
+            byte[] encryptedBuffer = bufferManager.TakeBuffer(encryptedBytes.Length + messageOffset);
             Array.Copy(encryptedBytes, 0, encryptedBuffer, messageOffset, encryptedBytes.Length);
 
             bufferManager.ReturnBuffer(buffer.Array);
 
-            ArraySegment<byte> retBuffer = new ArraySegment<byte>(encryptedBuffer, messageOffset, encryptedBytes.Length);
-
-            return retBuffer;
+            return new ArraySegment<byte>(encryptedBuffer, messageOffset, encryptedBytes.Length);
         }
 
         public static ArraySegment<byte> DecryptBuffer(ArraySegment<byte> buffer, BufferManager bufferManager) 
@@ -150,10 +148,7 @@ namespace Challenge.Server
 
             bufferManager.ReturnBuffer(buffer.Array);
 
-            ArraySegment<byte> retBuffer = new ArraySegment<byte>(decryptedBuffer, 0, decryptedBytes.Length);
-
-
-            return retBuffer;
+            return new ArraySegment<byte>(decryptedBuffer, 0, decryptedBytes.Length);
         }
     }
 }

@@ -116,8 +116,6 @@ namespace Challenge.Server
         /// <param name="contentType">Content type</param>
         public override Message ReadMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType)
         {
-            ArraySegment<byte> originalBuffer = buffer;
-
             if (ContentCompression != ContentCompressionType.None)
                 buffer = DecompressBuffer(buffer, bufferManager);
 
